@@ -33,7 +33,6 @@ public class EncryptionTests
                     box = f.Text + "|" + f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
                     f.Close();
                     break;
-                    break;
                 }
             };
             timer.Start();
