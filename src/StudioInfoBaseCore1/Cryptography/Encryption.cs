@@ -39,10 +39,10 @@ namespace Cryptography
             else
             {
                 UTF8Encoding UE = new UTF8Encoding();
-                Byte[] roundtrips = UE.GetBytes(str);
+                Byte[] arrByte = UE.GetBytes(str);
                 Byte[] arrEncryption;
                 MD5 md5 = new MD5CryptoServiceProvider();
-                arrEncryption = md5.ComputeHash(roundtrips);
+                arrEncryption = md5.ComputeHash(arrByte);
                 String output = UE.GetString(arrEncryption);
                 return output;
             }
@@ -61,10 +61,10 @@ namespace Cryptography
             else
             {
                 UTF8Encoding UE = new UTF8Encoding();
-                Byte[] roundtrips = UE.GetBytes(str);
+                Byte[] arrByte = UE.GetBytes(str);
                 Byte[] arrEncryption;
                 MD5 md5 = new MD5CryptoServiceProvider();
-                arrEncryption = md5.ComputeHash(roundtrips);
+                arrEncryption = md5.ComputeHash(arrByte);
                 String output = "";
 
                 foreach (Byte b in arrEncryption)
