@@ -43,8 +43,7 @@ namespace Cryptography
                 Byte[] arrEncryption;
                 MD5 md5 = new MD5CryptoServiceProvider();
                 arrEncryption = md5.ComputeHash(arrByte);
-                String output = UE.GetString(arrEncryption);
-                return output;
+                return UE.GetString(arrEncryption);
             }
         }
 
@@ -242,7 +241,7 @@ namespace Cryptography
                     {
                         msg = ".نسخه برنامه شما قديمي است" + "\n";
                         msg = msg + ".لطفاً با واحد پشتيباني شركت fenrilia تماس حاصل فرماييد" + "\n";
-                        msg = msg.PadRight(msg.Length + 78, '-').ToString() + "\n";
+                        msg = msg.PadRight(msg.Length + 78, '-') + "\n";
                         msg = msg + " نسخه فعلي: " + Convert.ToInt64(CurrentVer).ToString("N") + "\n";
                         msg = msg + " نسخه مجاز : " + Convert.ToInt64(permittedVersion).ToString("N") + "\n" + "\r\n";
                         MessageBox.Show(null, msg, "كنترل نسخه برنامه",
